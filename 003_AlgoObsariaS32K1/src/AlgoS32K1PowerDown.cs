@@ -42,7 +42,7 @@ namespace AlgoObsariaS32K1
         {
             _fpgaApi.SetPin("EX18", false);
             Thread.Sleep(1);
-            _fpgaApi.MBControl(MBControlE.MB_RESET, true);
+            _fpgaApi.MBControl(MBControlE.Reset, true);
             _fpgaApi.VccPowerDown();
             _fpgaApi.VioPowerDown();
             Thread.Sleep(5);

@@ -53,7 +53,7 @@ namespace AlgoObsariaS32K1
         /// </summary>
         public void Run()
         {
-            _fpgaApi.MBControl(MBControlE.MB_RESET, true);
+            _fpgaApi.MBControl(MBControlE.Reset, true);
             _fpgaApi.SetPin("EX9", false);
             _fpgaApi.SetPin("EX17", false);
             _fpgaApi.SetPin("EX18", false);

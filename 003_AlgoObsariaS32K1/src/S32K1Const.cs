@@ -88,6 +88,17 @@ namespace AlgoObsariaS32K1
         STATUS_UNKNOWN_CMD_ERROR = 0xDEADC0DE,
     };
 
+    /// <summary>
+    /// Job processes: program and verify (with mass erase and partitioning) or just program.
+    /// </summary>
+    public enum JobProgVerifyProcess
+    {
+        [Description("Program and Verify")]
+        ProgramAndVerify = 0,
+        [Description("Just Program")]
+        JustProgram = 1,
+    };
+
     #endregion
     public static class S32K1Const
     {

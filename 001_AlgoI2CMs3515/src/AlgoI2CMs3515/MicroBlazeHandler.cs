@@ -13,7 +13,7 @@ namespace AlgoBase
             byte[] exec_info = new byte[64];
             Array.Copy(mbAppBytes, 48, exec_info, 0, 64);
 
-            api.MBControl(AlgoPhy.MBControlE.enManResetMicroblaze, true);
+            api.MBControl(AlgoPhy.MBControlE.Reset, true);
             UInt32 test0 = BitConverter.ToUInt32(mbAppBytes, 0);
             if (test0 == 0xB0000000)
             {
@@ -35,7 +35,7 @@ namespace AlgoBase
                 throw new ViperExceptions.ViperException(ErrorCodes.AdaptorNotMatching, "unknown Microblaze-App Start-code");
             }
 
-            api.MBControl(AlgoPhy.MBControlE.enManResetMicroblaze, false);
+            api.MBControl(AlgoPhy.MBControlE.Reset, false);
             System.Threading.Thread.Sleep(10);
         }
 

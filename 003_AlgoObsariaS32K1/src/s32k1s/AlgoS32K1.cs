@@ -6,7 +6,6 @@ using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 using AlgoPhy;
-using AlgoPhy.FpgaDesign;
 using AlgoFoundation;
 using AlgoBase;
 using System;

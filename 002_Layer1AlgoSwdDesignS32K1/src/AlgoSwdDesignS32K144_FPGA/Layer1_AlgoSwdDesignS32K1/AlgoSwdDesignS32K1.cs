@@ -92,7 +92,7 @@ namespace AlgoSwdDesignObsariaS32K1
             _mbMaxDataBufferSize = maxDataBufferSize > MB_MAX_BUFFER_SIZE_1kB ? MB_MAX_BUFFER_SIZE_1kB : maxDataBufferSize;
             Logger.Debug($"AlgoSwdDesignS32K1 initialized with buffer size 0x{_mbMaxDataBufferSize:X}.");
         }
-        protected static readonly AlbeRo.Logger.FENBENOLogger Logger = AlbeRo.Logger.FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DataIO.Logger.DAIOLogger Logger = DataIO.Logger.DAIOLogManager.GetCurrentClassLogger();
         #region IMicroBlaze
         public byte[] GetByteCode()
         {

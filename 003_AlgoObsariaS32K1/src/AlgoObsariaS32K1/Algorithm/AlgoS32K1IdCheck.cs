@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoFoundation;
 using AlgoPhy;
+using AlgoSwd;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Viper.DriverInterface.Signal;

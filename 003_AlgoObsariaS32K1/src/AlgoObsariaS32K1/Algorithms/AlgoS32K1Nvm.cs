@@ -259,7 +259,7 @@ namespace AlgoObsariaS32K1
                 uint length = (uint)slice.Length;
                 S32K1Helper.WriteDebugLine($"   DUT {_params.DutId}  ****   SWD Verify **** - startAddress:0x{startOffset:X} - endAddress=0x{startOffset + length - 1:X8}");
 
-                if (_params.MarginVerifySelection == S32K1VerifySettings.NormalVerify)
+                if (_params.MarginVerifySelection == S32KAlgoFeatureSelection.Disable)
                 {
                     _params.AlgoSwdDesignS32K1.SWD_StartVerifyBlockDma(startOffset, length);
                     return;

@@ -87,7 +87,7 @@ namespace AlgoObsariaS32K1
         {
             if (PartitioningSelect)
             {
-                if (_params.JobProcess == Convert.ToInt32(JobProgVerifyProcess.Program))
+                if (_params.JobProcess == Convert.ToInt32(JobProgVerifyProcess.ProgramAndVerify))
                 {
                     uint fccob1_3 = 0;
                     uint fccob4_5 = 0;
@@ -111,7 +111,7 @@ namespace AlgoObsariaS32K1
                     S32K1Helper.GetFlexMemoryInfo(_params, _s32KData);
                 }
 
-                if (_params.JobProcess == Convert.ToInt32(JobProgVerifyProcess.Verify) && ((DePartSetting & 0xF) != _s32KData.DePart))
+                if (_params.JobProcess == Convert.ToInt32(JobProgVerifyProcess.JustProgram) && ((DePartSetting & 0xF) != _s32KData.DePart))
                 {
                     throw new ViperException(ErrorCodes.Failed, $"DUT {_params.DutId} The DEPART code of the job does not match partition code of the device: 0x{(DePartSetting & 0xF):X1} <-> 0x{_s32KData.DePart:X1} !");
                 }

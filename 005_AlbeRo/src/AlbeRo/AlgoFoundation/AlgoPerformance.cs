@@ -1,4 +1,4 @@
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Viper.DriverInterface.Driver;
 
 namespace AlgoFoundation
 {

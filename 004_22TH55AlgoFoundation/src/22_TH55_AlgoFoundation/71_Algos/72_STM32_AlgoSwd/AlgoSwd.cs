@@ -2,8 +2,8 @@ using System;
 using AlgoBase;
 using AlgoFoundation;
 using AlgoPhy;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 
 namespace AlgoSwd
 {

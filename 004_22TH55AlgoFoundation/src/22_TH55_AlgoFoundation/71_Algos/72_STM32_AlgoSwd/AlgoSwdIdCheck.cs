@@ -1,6 +1,6 @@
 using AlgoPhy;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.ObjectModel;
 
@@ -9,7 +9,7 @@ namespace AlgoSwd
     [Serializable]
     public class AlgoSwdIdCheck : IRun, IOperation
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         private readonly IAlgoFpgaApi _api;
         private SwdParameters _params;
         private bool _enabled = true;

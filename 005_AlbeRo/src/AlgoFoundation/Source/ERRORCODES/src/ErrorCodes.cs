@@ -149,5 +149,118 @@ namespace AlgoFoundation
         [Description("Dut failed communication")]
         DUT_COMM_ERR = 200,
         #endregion
+
+        #region Algorithm Error Codes
+        /// <summary>
+        /// Adaptor or FPGA design does not match
+        /// </summary>
+        [Description("Adaptor or FPGA design does not match")]
+        AdaptorNotMatching = 300,
+        /// <summary>
+        /// Buffer overflow
+        /// </summary>
+        [Description("Buffer overflow")]
+        BufferOverflow = 301,
+        /// <summary>
+        /// Communication with the Microblaze failed
+        /// </summary>
+        [Description("Communication with the Microblaze failed")]
+        CommunicationFail = 302,
+        /// <summary>
+        /// Dut command failed
+        /// </summary>
+        [Description("Dut command failed")]
+        DeviceCommFail = 303,
+        /// <summary>
+        /// Dut initialization failed
+        /// </summary>
+        [Description("Dut initialization failed")]
+        DeviceInitFailed = 304,
+        /// <summary>
+        /// Dut failed Verify or Read
+        /// </summary>
+        [Description("Dut failed Verify or Read")]
+        DeviceVerifyErased = 305,
+        /// <summary>
+        /// Invalid value
+        /// </summary>
+        [Description("Invalid value")]
+        ERR_INVALID_VALUE = 306,
+        /// <summary>
+        /// Emulated EEPROM operation failed
+        /// </summary>
+        [Description("Emulated EEPROM operation failed")]
+        ExceptionDB = 307,
+        /// <summary>
+        /// Dut command execution failed
+        /// </summary>
+        [Description("Dut command execution failed")]
+        ExecuteError = 308,
+        /// <summary>
+        /// Operation failed
+        /// </summary>
+        [Description("Operation failed")]
+        Failed = 309,
+        /// <summary>
+        /// Dut flash information could not be read
+        /// </summary>
+        [Description("Dut flash information could not be read")]
+        FileImportError = 310,
+        /// <summary>
+        /// Incorrect flow or unsupported device
+        /// </summary>
+        [Description("Incorrect flow or unsupported device")]
+        FlowIncorrectSequence = 311,
+        /// <summary>
+        /// HSM operation returned no result
+        /// </summary>
+        [Description("HSM operation returned no result")]
+        HSM_RET_OPER_ISSUE = 312,
+        /// <summary>
+        /// Incorrect parameter
+        /// </summary>
+        [Description("Incorrect parameter")]
+        IncorrectParameter = 313,
+        /// <summary>
+        /// Insufficient memory allocation
+        /// </summary>
+        [Description("Insufficient memory allocation")]
+        InsufficientMemoryAllocation = 314,
+        /// <summary>
+        /// Pin resource not found
+        /// </summary>
+        [Description("Pin resource not found")]
+        PinResourceIndexOutOfRange = 315,
+        /// <summary>
+        /// Dut failed Programming
+        /// </summary>
+        [Description("Dut failed Programming")]
+        ProgrammingFailed = 316,
+        /// <summary>
+        /// SWD initialization error
+        /// </summary>
+        [Description("SWD initialization error")]
+        SwdInitError = 317,
+        /// <summary>
+        /// SWD read error
+        /// </summary>
+        [Description("SWD read error")]
+        SwdReadError = 318,
+        /// <summary>
+        /// SWD write error
+        /// </summary>
+        [Description("SWD write error")]
+        SwdWriteError = 319,
+        /// <summary>
+        /// Unsupported memory operation
+        /// </summary>
+        [Description("Unsupported memory operation")]
+        UnsupportedMemoryOperation = 320,
+        /// <summary>
+        /// Dut failed Verify or Read
+        /// </summary>
+        [Description("Dut failed Verify or Read")]
+        VerificationFailed = 321,
+        #endregion
     }
 }

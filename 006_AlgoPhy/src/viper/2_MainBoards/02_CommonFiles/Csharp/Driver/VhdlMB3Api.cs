@@ -1,7 +1,7 @@
 using AlgoFoundation;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
-using AlbeRo.Viper.Fpga;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
+using DataIO.Viper.Fpga;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -16,7 +16,7 @@ namespace AlgoPhy
     /// </summary>
     public class VhdlMB3Api : IAlgoFpgaMB3, IAlgoFpgaApi
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
                 
         protected readonly IRegister _MBCCtrlReg0;
         protected readonly IRegister _BRAMAddr1;
