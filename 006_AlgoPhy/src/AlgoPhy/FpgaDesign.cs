@@ -156,6 +156,7 @@ namespace AlgoPhy
                 {
                     strBld.AppendLine(string.Format("    DUT {0}:{1}", Dut.Id, GetRealPinName(pin.PinName)));
                 }
+                Logger.Info(strBld.ToString());
                 return true;
             }
             return false;

@@ -246,7 +246,8 @@ namespace AlgoPhy
 
             while (iterations-- > 0)
             {
-                UInt32 value = MBReadMemory(startAddress++);
+                UInt32 value = MBReadMemory(startAddress);
+                startAddress += sizeof(UInt32);
                 BitConverter.GetBytes(value).CopyTo(buffer, i);
                 i += sizeof(UInt32);
             }

@@ -43,6 +43,7 @@ namespace AlgoSwd
                 "EX9&SKIP",
                 "EX17&SKIP"
             };
+            AlgoVersioning = new AlgoVersioning("MB_3_V02");
         }
 
         public override string GetRealPinName(string inPin)
@@ -85,6 +86,7 @@ namespace AlgoSwd
                 McuId = 0x448,
                 McuFlashSize = 128
             };
+            PreRegionOperations.Add(new AlgoSwdIdCheck(FpgaApi, Parameters));
         }
     }
 }

@@ -1071,7 +1071,7 @@ namespace AlgoPhy
                 throw new ArgumentException("sequenceId not found");
             }
             currentAddr -= frameNumber * 4 * 6;
-            currentAddr -= dataOffset;
+            currentAddr += dataOffset;
 
             MBWriteMemory(value, (uint)currentAddr);
 
