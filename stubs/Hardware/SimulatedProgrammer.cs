@@ -42,6 +42,9 @@ namespace DataIO.Viper.Fpga
 
         public bool ChipInserted { get; set; } = true;
 
+        /// <summary>A fault of the FPGA design: the Microblaze never leaves reset.</summary>
+        public bool MicroblazeHeld { get; set; }
+
         public DutState? Display { get; private set; }
 
         public float VccVoltage { get; private set; }
@@ -113,7 +116,7 @@ namespace DataIO.Viper.Fpga
                     {
                         Microblaze.Stop();
                     }
-                    else if (released && (_bram[0] == 0xB0000000 || _dram[0] == 0xB0003E00))
+                    else if (released && !MicroblazeHeld && (_bram[0] == 0xB0000000 || _dram[0] == 0xB0003E00))
                     {
                         Microblaze.Start();
                     }
