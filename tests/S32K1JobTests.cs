@@ -157,7 +157,7 @@ namespace AlgoTests
             Assert.Contains("err_addr: 0x00001234", log);
         }
 
-        // S5, S6, S8
+        // S2 (erase all blocks), S5, S6, S8
         [Fact]
         public void PartitionedEepromIsWrittenVerifiedAndRead()
         {
@@ -178,6 +178,10 @@ namespace AlgoTests
             eeprom[0x10] ^= 1;
             Assert.False(host.Verify(new Dictionary<int, byte[]> { [Eeprom] = eeprom }));
             Assert.Contains("Verify Fail - Expected=", _output.ToString());
+
+            Add(host, "MassEraseSelection=Disable", "JobBceProcessEnum=Enable");
+            Assert.True(host.Program(new Dictionary<int, byte[]> { [Code] = code }), _output.ToString());
+            Assert.Contains("Erase: PASS", _output.ToString());
         }
 
         // S7

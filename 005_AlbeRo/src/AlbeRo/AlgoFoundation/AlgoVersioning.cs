@@ -14,21 +14,4 @@ namespace AlgoFoundation
 
         public string FpgaId { get; }
     }
-
-    /// <summary>
-    /// Use case templates of an algorithm.
-    /// </summary>
-    public class AlgoUseCaseTemplates
-    {
-    }
-
-    /// <summary>
-    /// The device manufacturers the algorithms support.
-    /// </summary>
-    public static class ManufacturerList
-    {
-        public static DeviceManufacturer Obsaria { get; } = new DeviceManufacturer("Obsaria", "OBS", 301);
-
-        public static DeviceManufacturer Stm { get; } = new DeviceManufacturer("STMicroelectronics", "STM", 302);
-    }
 }
