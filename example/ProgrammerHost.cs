@@ -79,9 +79,9 @@ namespace S32K1Example
         private bool Load(JobProgVerifyProcess job, IDictionary<int, byte[]> images)
         {
             Algo = new AlgoS32K1 { JobProcessEnum = job };
-            var operationSettings = Settings.Where(setting => !TrySet(Algo, setting)).ToList();
             if (!Report("Init", () =>
                 {
+                    var operationSettings = Settings.Where(setting => !TrySet(Algo, setting)).ToList();
                     Algo.InitDut(Programmer, Programmer, Programmer, Programmer);
                     Algo.Init();
                     foreach (var setting in operationSettings)
