@@ -152,23 +152,13 @@ namespace DataIO.Viper.DriverInterface.Driver
     public class ConfigurableAttribute : Attribute
     {
         public ConfigurableAttribute(ConfigurationAccess access)
-            : this(null, access, null)
         {
         }
 
         public ConfigurableAttribute(string name, ConfigurationAccess access, string description,
             ConfigurationPresentation presentationDataType = ConfigurationPresentation.Deafult)
         {
-            Name = name;
-            Access = access;
-            Description = description;
-            PresentationDataType = presentationDataType;
         }
-
-        public string Name { get; }
-        public ConfigurationAccess Access { get; }
-        public string Description { get; }
-        public ConfigurationPresentation PresentationDataType { get; }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
@@ -176,14 +166,7 @@ namespace DataIO.Viper.DriverInterface.Driver
     {
         public DependentConfigurableAttribute(string dependsOnName, Condition condition, bool value)
         {
-            DependsOnName = dependsOnName;
-            Condition = condition;
-            Value = value;
         }
-
-        public string DependsOnName { get; }
-        public Condition Condition { get; }
-        public bool Value { get; }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
@@ -191,14 +174,7 @@ namespace DataIO.Viper.DriverInterface.Driver
     {
         public ProcessAttributesAttribute(string name, string description, Type enumType)
         {
-            Name = name;
-            Description = description;
-            EnumType = enumType;
         }
-
-        public string Name { get; }
-        public string Description { get; }
-        public Type EnumType { get; }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
@@ -206,10 +182,7 @@ namespace DataIO.Viper.DriverInterface.Driver
     {
         public MemoryRegionAttribute(string group)
         {
-            Group = group;
         }
-
-        public string Group { get; }
     }
 
     #endregion
@@ -222,14 +195,10 @@ namespace DataIO.Viper.DriverInterface.Driver
     {
         public DeviceManufacturer(string name, string identifier, int id)
         {
-            Name = name;
             ManufacturerIdentifier = identifier;
-            Id = id;
         }
 
-        public string Name { get; }
         public string ManufacturerIdentifier { get; }
-        public int Id { get; }
     }
 
     public class DriverValidationError
