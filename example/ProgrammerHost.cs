@@ -99,7 +99,7 @@ namespace S32K1Example
             {
                 MemoryRegionIndex = image.Key,
                 StartByteOffset = Algo.MemoryRegions[image.Key].MemoryMapOffset,
-                ByteLength = Padded(Algo.MemoryRegions[image.Key], image.Value).Length,
+                ByteLength = PaddedLength(Algo.MemoryRegions[image.Key], image.Value.Length),
             }).ToList();
             var errors = new Collection<DriverValidationError>();
             if (Algo.Validate(ref errors))
@@ -210,10 +210,14 @@ namespace S32K1Example
             }
         }
 
+        private static long PaddedLength(IMemoryRegion region, long length)
+        {
+            return (length + region.SliceSizeBytes - 1) / region.SliceSizeBytes * region.SliceSizeBytes;
+        }
+
         private static byte[] Padded(IMemoryRegion region, byte[] image)
         {
-            long length = (image.Length + region.SliceSizeBytes - 1) / region.SliceSizeBytes * region.SliceSizeBytes;
-            byte[] data = Enumerable.Repeat(region.BlankValue, (int)length).ToArray();
+            byte[] data = Enumerable.Repeat(region.BlankValue, (int)PaddedLength(region, image.Length)).ToArray();
             image.CopyTo(data, 0);
             return data;
         }

@@ -285,7 +285,7 @@ namespace DataIO.Viper.Fpga
             switch (address)
             {
                 case FtfcBase:
-                    uint fcnfg = (_flexRamIsEeprom ? 1u : 0) | (_flexRamIsEeprom ? 0 : 2u);
+                    uint fcnfg = _flexRamIsEeprom ? 1u : 2u; // EEERDY or RAMRDY
                     return ((uint)_fsecLatched << 16) | (fcnfg << 8) | FstatCcif | _fstatErrors;
                 case FtfcBase + 4:
                 case FtfcBase + 8:
