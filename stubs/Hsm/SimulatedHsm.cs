@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Formats.Asn1;
 using System.IO;
 using System.Linq;
+using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -191,13 +192,13 @@ namespace DataIO.Hsm
         /// </summary>
         private static byte[] MergeSignature(byte[] tbsCertificate, byte[] signature, string signatureOid)
         {
-            if (signature[0] != 0x30)
+            if (signature[0] != 0x30 || signature[1] + 2 != signature.Length)
             {
                 var der = new AsnWriter(AsnEncodingRules.DER);
                 using (der.PushSequence())
                 {
-                    der.WriteIntegerUnsigned(signature.AsSpan(0, signature.Length / 2));
-                    der.WriteIntegerUnsigned(signature.AsSpan(signature.Length / 2));
+                    der.WriteInteger(new BigInteger(signature.AsSpan(0, signature.Length / 2), isUnsigned: true, isBigEndian: true));
+                    der.WriteInteger(new BigInteger(signature.AsSpan(signature.Length / 2), isUnsigned: true, isBigEndian: true));
                 }
                 signature = der.Encode();
             }
