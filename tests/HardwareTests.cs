@@ -14,6 +14,10 @@ using Xunit;
 
 namespace AlgoTests
 {
+    /// <summary>
+    /// One collection with S32K1JobTests: Logged swaps the process's standard error.
+    /// </summary>
+    [Collection("Standard error")]
     public class HardwareTests
     {
         private class Image : IMicroBlaze

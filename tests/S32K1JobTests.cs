@@ -16,6 +16,7 @@ namespace AlgoTests
     /// <summary>
     /// The S32K1 jobs, driven the way the example host drives them, on the stand-in programmer and chip.
     /// </summary>
+    [Collection("Standard error")]
     public class S32K1JobTests
     {
         private const int Code = 0, Data = 1, Eeprom = 2, Ifr = 3;
