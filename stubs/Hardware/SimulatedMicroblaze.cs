@@ -41,11 +41,11 @@ namespace DataIO.Viper.Fpga
         private const byte ApDrwRead = 0xF9;
         private const byte ApDrwWrite = 0xDD;
         private const byte DpRdBuffRead = 0xBD;
-        private const uint FtfcStatus = 0x40020000;
-        private const uint FtfcCommand = 0x40020004;
-        private const uint FlexRam = 0x14000000;
-        private const uint Dcrsr = 0xE000EDF4;
-        private const uint Dcrdr = 0xE000EDF8;
+        private const uint FtfcStatus = SimulatedS32K1.FtfcBase;
+        private const uint FtfcCommand = SimulatedS32K1.FtfcBase + 4;
+        private const uint FlexRam = SimulatedS32K1.FlexRamBase;
+        private const uint Dcrsr = SimulatedS32K1.DcrsrAddress;
+        private const uint Dcrdr = SimulatedS32K1.DcrdrAddress;
 
         #endregion
 
