@@ -12,7 +12,7 @@ using DataIO.Viper.Fpga;
 namespace S32K1Example
 {
     /// <summary>
-    /// Does the programmer host's part for AlgoS32K1 on the stand-in programmer: loads the algorithm for a job,
+    /// Does the programmer host's part for AlgoS32K1 and AlgoSwd on the stand-in programmer: loads the algorithm for a job,
     /// applies the settings, runs the operation queues and reports each operation with PASS or FAIL.
     /// </summary>
     public class ProgrammerHost
@@ -33,7 +33,7 @@ namespace S32K1Example
         /// <summary>Name=Value settings of the algorithm (before Init) or of its operations (after Init).</summary>
         public IList<KeyValuePair<string, string>> Settings { get; } = new List<KeyValuePair<string, string>>();
 
-        /// <summary>The algorithm of the last job.</summary>
+        /// <summary>The algorithm of the last S32K1 job.</summary>
         public AlgoS32K1 Algo { get; private set; }
 
         #region Jobs
@@ -72,6 +72,18 @@ namespace S32K1Example
             return RunFlow(ExecutionFlowType.VerifyOnlyFlow, regionIndexes.OrderBy(i => i).ToArray(), "Read", index => result[index] = Produce(index)) ? result : null;
         }
 
+        /// <summary>
+        /// The STM32 SWD algorithm: it has no power operations, regions or queue, so its pre-region, then
+        /// post-region operations run in turn.
+        /// </summary>
+        public bool Swd()
+        {
+            var algo = new AlgoSwd.AlgoSwd();
+            return Load(algo, new Dictionary<int, byte[]>())
+                && algo.PreRegionOperations.Concat(algo.PreRegionOperationsSet2).Concat(algo.PostRegionOperations)
+                    .Concat(algo.PostRegionOperationsSet2).All(operation => Report(operation.Name, operation.Run));
+        }
+
         #endregion
 
         #region Host steps
@@ -79,30 +91,35 @@ namespace S32K1Example
         private bool Load(JobProgVerifyProcess job, IDictionary<int, byte[]> images)
         {
             Algo = new AlgoS32K1 { JobProcessEnum = job };
+            return Load(Algo, images);
+        }
+
+        private bool Load(AlgoBase.BaseAlgo algo, IDictionary<int, byte[]> images)
+        {
             if (!Report("Init", () =>
                 {
-                    var operationSettings = Settings.Where(setting => !TrySet(Algo, setting)).ToList();
-                    Algo.InitDut(Programmer, Programmer, Programmer, Programmer);
-                    Algo.Init();
+                    var operationSettings = Settings.Where(setting => !TrySet(algo, setting)).ToList();
+                    algo.InitDut(Programmer, Programmer, Programmer, Programmer);
+                    algo.Init();
                     foreach (var setting in operationSettings)
                     {
-                        Check(Operations().Count(op => TrySet(op, setting)) > 0, $"unknown setting '{setting.Key}'");
+                        Check(Operations(algo).Count(op => TrySet(op, setting)) > 0, $"unknown setting '{setting.Key}'");
                     }
                 })
-                || !Report("Empty socket test", () => Check(!Algo.DoEmptySocketTest(), "the socket is empty"))
-                || !Report("Continuity test", () => Check(!Algo.DoContinuityTest(), "continuity failed")))
+                || !Report("Empty socket test", () => Check(!algo.DoEmptySocketTest(), "the socket is empty"))
+                || !Report("Continuity test", () => Check(!algo.DoContinuityTest(), "continuity failed")))
             {
                 return false;
             }
 
-            Algo.MemoryRanges = images.Select(image => new MemoryRange
+            algo.MemoryRanges = images.Select(image => new MemoryRange
             {
                 MemoryRegionIndex = image.Key,
-                StartByteOffset = Algo.MemoryRegions[image.Key].MemoryMapOffset,
-                ByteLength = PaddedLength(Algo.MemoryRegions[image.Key], image.Value.Length),
+                StartByteOffset = algo.MemoryRegions[image.Key].MemoryMapOffset,
+                ByteLength = PaddedLength(algo.MemoryRegions[image.Key], image.Value.Length),
             }).ToList();
             var errors = new Collection<DriverValidationError>();
-            if (Algo.Validate(ref errors))
+            if (algo.Validate(ref errors))
             {
                 foreach (var error in errors)
                 {
@@ -222,11 +239,11 @@ namespace S32K1Example
             return data;
         }
 
-        private IEnumerable<object> Operations()
+        private static IEnumerable<object> Operations(AlgoBase.BaseAlgo algo)
         {
-            return Algo.PreRegionOperations.Concat(Algo.PreRegionOperationsSet2).Concat(Algo.PostRegionOperations)
-                .Concat(Algo.PostRegionOperationsSet2).Concat(new[] { Algo.EraseOperation, Algo.PowerUp, Algo.PowerDown })
-                .Concat(Algo.MemoryRegions.SelectMany(region => region.Operations));
+            return algo.PreRegionOperations.Concat(algo.PreRegionOperationsSet2).Concat(algo.PostRegionOperations)
+                .Concat(algo.PostRegionOperationsSet2).Concat(new[] { algo.EraseOperation, algo.PowerUp, algo.PowerDown }.Where(op => op != null))
+                .Concat(algo.MemoryRegions.SelectMany(region => region.Operations));
         }
 
         /// <summary>

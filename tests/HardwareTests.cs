@@ -9,6 +9,7 @@ using AlgoSwdDesignObsariaS32K1;
 using DataIO.Viper.DriverInterface;
 using DataIO.Viper.DriverInterface.Signal;
 using DataIO.Viper.Fpga;
+using S32K1Example;
 using ViperExceptions;
 using Xunit;
 
@@ -254,18 +255,14 @@ namespace AlgoTests
         [Fact]
         public void SwdAlgoRunsItsIdCheckAndNamesRealPins()
         {
-            var hw = new SimulatedProgrammer();
-            var algo = new AlgoSwd.AlgoSwd();
-            algo.InitDut(hw, hw, hw, hw);
-            algo.Init();
+            var output = new StringWriter();
+            var host = new ProgrammerHost(output);
+            Assert.Contains("SWD ID CHECK", Logged(() => Assert.True(host.Swd())));
+            Assert.Contains("ID Check: PASS", output.ToString());
 
-            Assert.IsType<VhdlMB3Api>(algo.FpgaApi);
-            Assert.IsType<AlgoSwd.AlgoSwdIdCheck>(Assert.Single(algo.PreRegionOperations));
-            Assert.Contains("SWD ID CHECK", Logged(() => algo.PreRegionOperations[0].Run()));
-
-            Open(hw, "EX5");
-            Open(hw, "EX9");
-            string report = Logged(() => Assert.True(algo.DoContinuityTest()));
+            Open(host.Programmer, "EX5");
+            Open(host.Programmer, "EX9");
+            string report = Logged(() => Assert.False(host.Swd()));
             Assert.Contains("EX5 - Reset", report);
             Assert.DoesNotContain("EX9", report);
         }
