@@ -249,6 +249,9 @@ namespace AlgoTests
 
             Assert.True(response.Fail);
             Assert.Contains("Offset=0x00000008", response.ResponseString);
+
+            api.MBControl(MBControlE.Reset, true);
+            Assert.True(design.SWD_VerifyBlock(0xF9, expected, 0, 16).Fail);
         }
 
         // W1

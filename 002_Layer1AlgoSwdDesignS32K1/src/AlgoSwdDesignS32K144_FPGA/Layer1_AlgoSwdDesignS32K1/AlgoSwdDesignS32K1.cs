@@ -258,9 +258,10 @@ namespace AlgoSwdDesignObsariaS32K1
                 _api.MBWriteMemory(verifyDword, MB_DATA_BUFFER_START_ADDRESS + i);
             }
             _api.MBWriteMemory(MbCommands.SWD_COMPARE_BLK, MbRegister.MB_COMMAND_WORD);
+            uint mbCommandWord = 1;
             for (int retryCount = 0; retryCount < 100; retryCount++)
             {
-                uint mbCommandWord = _api.MBReadMemory(MbRegister.MB_COMMAND_WORD);
+                mbCommandWord = _api.MBReadMemory(MbRegister.MB_COMMAND_WORD);
                 if (mbCommandWord == 0) break;
                 if (mbCommandWord == MbErrors.STATUS_COMPARE_BLOCK_ERROR)
                 {
@@ -272,6 +273,11 @@ namespace AlgoSwdDesignObsariaS32K1
                     break;
                 }
                 Thread.Sleep(1);
+            }
+            if (mbCommandWord != 0 && !response.Fail)
+            {
+                response.ResponseString = $"Verify Fail - MB command word: 0x{mbCommandWord:X}";
+                response.Fail = true;
             }
             return response;
         }
