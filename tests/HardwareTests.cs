@@ -194,6 +194,12 @@ namespace AlgoTests
 
             api.VccPowerDown();
             Assert.Equal(SWD_ERROR_CODE.SWD_ACK_NONE, api.SwdRead32(0xA5, out _));
+
+            api.SetPinFunction("EX17", Pin_Function.SWDCLK);
+            api.SetPinFunction("EX18", Pin_Function.SWDIO);
+            api.SetPinFunction("EX17", Pin_Function.SWDIO);
+            api.SetPinFunction("EX2", Pin_Function.UartTxd);
+            Assert.Equal(0x1u | 0x1u << 4 | 16u << 8 | 1u << 13, hw.GetRegister(23).Read());
         }
 
         // F2

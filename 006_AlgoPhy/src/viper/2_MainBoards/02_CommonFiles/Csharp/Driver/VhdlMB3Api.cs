@@ -1347,7 +1347,7 @@ namespace AlgoPhy
             if (pinFunction == Pin_Function.SWDIO)
             {
                 uint RegValF = _MB_PIN_ROUTE_OUT_REGC.Read();
-                RegValF &= 0xFFFFE000;  //clear out old pin number
+                RegValF &= 0xFFFFE0FF;  //clear out old pin number
                 RegValF |= (uint)pinNumber << 8;    //set pin number
                 _MB_PIN_ROUTE_OUT_REGC.Write(RegValF);
             }
@@ -1357,7 +1357,7 @@ namespace AlgoPhy
             if (pinFunction == Pin_Function.UartTxd)
             {
                 uint RegValF = _MB_PIN_ROUTE_OUT_REGC.Read();
-                RegValF &= 0xFFFC0000;  //clear out old pin number
+                RegValF &= 0xFFFC1FFF;  //clear out old pin number
                 RegValF |= (uint)pinNumber << 13;    //set pin number
                 _MB_PIN_ROUTE_OUT_REGC.Write(RegValF);
             }
@@ -1381,15 +1381,15 @@ namespace AlgoPhy
 
             if (pinNumber < 8)
             {
-                regA |= temp << (pinNumber * 4);
+                regA = (regA & ~(0xFu << (pinNumber * 4))) | (temp << (pinNumber * 4));
             }
             else if (pinNumber < 16)
             {
-                regB |= temp << ((pinNumber - 8) * 4);
+                regB = (regB & ~(0xFu << ((pinNumber - 8) * 4))) | (temp << ((pinNumber - 8) * 4));
             }
             else
             {
-                regC |= temp << ((pinNumber - 16) * 4);
+                regC = (regC & ~(0xFu << ((pinNumber - 16) * 4))) | (temp << ((pinNumber - 16) * 4));
             }
         }
 
