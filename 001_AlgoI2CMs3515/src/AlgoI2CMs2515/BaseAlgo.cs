@@ -421,7 +421,7 @@ namespace AlgoBase
         /// <param name="preSet2"></param>
         /// <param name="post"></param>
         /// <param name="postSet2"></param>
-        /// <returns></returns>
+        /// <returns>true when any operation reported a validation error</returns>
         public bool ValidateOperations(ref Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors,
                                                 IList<DataIO.Viper.DriverInterface.Driver.IRun> pre,
                                                 IList<DataIO.Viper.DriverInterface.Driver.IRun> preSet2,

@@ -338,7 +338,7 @@ namespace AlgoObsariaS32K1
             /// BeginRange defines the actions that needs to be done when the Range is started
             /// </summary>
             /// <param name="region"></param>
-            /// <param name="startSliceIndex"></param>
+            /// <param name="startSliceIndex">first slice index of the range in the device's memory map, as the writer takes it</param>
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
             {
                 if (_s32KData.EeePartitionSize == 0)
