@@ -57,10 +57,10 @@ namespace AlgoBase
               };
 
             byte[] ret;
-            XmlSerializer binSer = new XmlSerializer(typeof(object[]));
+            XmlSerializer serializer = new XmlSerializer(typeof(object[]));
             using (MemoryStream m = new MemoryStream())
             {
-                binSer.Serialize(m, args);
+                serializer.Serialize(m, args);
 
                 ret = _ref.InvokeProvideChipData(_ref.DutId, "update-certificate-call",
                       "", m.ToArray());
@@ -89,10 +89,10 @@ namespace AlgoBase
                 signatureAlgo
             };
 
-            XmlSerializer binSer = new XmlSerializer(typeof(object[]));
+            XmlSerializer serializer = new XmlSerializer(typeof(object[]));
             using (MemoryStream m = new MemoryStream())
             {
-                binSer.Serialize(m, args);
+                serializer.Serialize(m, args);
 
                 ret = _ref.InvokeProvideChipData(_ref.DutId, "add-certificate-signature-call",
                       "", m.ToArray());
@@ -110,10 +110,10 @@ namespace AlgoBase
                 handle,
             };
 
-            XmlSerializer binSer = new XmlSerializer(typeof(object[]));
+            XmlSerializer serializer = new XmlSerializer(typeof(object[]));
             using (MemoryStream m = new MemoryStream())
             {
-                binSer.Serialize(m, args);
+                serializer.Serialize(m, args);
 
                 ret = _ref.InvokeProvideChipData(_ref.DutId, "CryptokiCall",
                       "GetObjectData", m.ToArray());
@@ -136,11 +136,11 @@ namespace AlgoBase
                 data
             };
 
-            XmlSerializer binSer = new XmlSerializer(typeof(object[]));
+            XmlSerializer serializer = new XmlSerializer(typeof(object[]));
 
             using (MemoryStream m = new MemoryStream())
             {
-                binSer.Serialize(m, args);
+                serializer.Serialize(m, args);
 
                 ret = _ref.InvokeProvideChipData(_ref.DutId, "CryptokiCall",
                       "CreateObject", m.ToArray());
@@ -163,11 +163,11 @@ namespace AlgoBase
                 data
             };
 
-            XmlSerializer binSer = new XmlSerializer(typeof(object[]));
+            XmlSerializer serializer = new XmlSerializer(typeof(object[]));
 
             using (MemoryStream m = new MemoryStream())
             {
-                binSer.Serialize(m, args);
+                serializer.Serialize(m, args);
 
                 ret = _ref.InvokeProvideChipData(_ref.DutId, "CryptokiCall",
                       "CreateObjectFromBinary", m.ToArray());
@@ -189,11 +189,11 @@ namespace AlgoBase
                 handle,
             };
 
-            XmlSerializer binSer = new XmlSerializer(typeof(object[]));
+            XmlSerializer serializer = new XmlSerializer(typeof(object[]));
 
             using (MemoryStream m = new MemoryStream())
             {
-                binSer.Serialize(m, args);
+                serializer.Serialize(m, args);
 
                 _ref.InvokeProvideChipData(_ref.DutId, "CryptokiCall",
                       "DestroyObject", m.ToArray());
@@ -210,11 +210,11 @@ namespace AlgoBase
                 length,
             };
 
-            XmlSerializer binSer = new XmlSerializer(typeof(object[]));
+            XmlSerializer serializer = new XmlSerializer(typeof(object[]));
 
             using (MemoryStream m = new MemoryStream())
             {
-                binSer.Serialize(m, args);
+                serializer.Serialize(m, args);
 
                 ret = _ref.InvokeProvideChipData(_ref.DutId, "CryptokiCall",
                       "GenerateRandom", m.ToArray());
@@ -240,11 +240,11 @@ namespace AlgoBase
                   signature
             };
 
-            XmlSerializer binSer = new XmlSerializer(typeof(object[]));
+            XmlSerializer serializer = new XmlSerializer(typeof(object[]));
 
             using (MemoryStream m = new MemoryStream())
             {
-                binSer.Serialize(m, args);
+                serializer.Serialize(m, args);
 
                 ret = _ref.InvokeProvideChipData(_ref.DutId, "CryptokiCall",
                       "Verify", m.ToArray());
@@ -268,11 +268,11 @@ namespace AlgoBase
                   signPubKey
             };
 
-            XmlSerializer binSer = new XmlSerializer(typeof(object[]));
+            XmlSerializer serializer = new XmlSerializer(typeof(object[]));
 
             using (MemoryStream m = new MemoryStream())
             {
-                binSer.Serialize(m, args);
+                serializer.Serialize(m, args);
 
                 ret = _ref.InvokeProvideChipData(_ref.DutId, "verify-cert-signature-on-host",
                       "", m.ToArray());
@@ -291,12 +291,12 @@ namespace AlgoBase
                 secretTemplate
             };
 
-            var binSer = new XmlSerializer(typeof(object[]));
+            var serializer = new XmlSerializer(typeof(object[]));
             var output = new string[1];
 
             using (MemoryStream m = new MemoryStream())
             {
-                binSer.Serialize(m, args);
+                serializer.Serialize(m, args);
 
                 var ret = _ref.InvokeProvideChipData(_ref.DutId, "CryptokiCall",
                     "GenerateKey", m.ToArray());
@@ -321,11 +321,11 @@ namespace AlgoBase
 
             byte[] ret;
 
-            XmlSerializer binSer = new XmlSerializer(typeof(object[]));
+            XmlSerializer serializer = new XmlSerializer(typeof(object[]));
 
             using (MemoryStream m = new MemoryStream())
             {
-                binSer.Serialize(m, args);
+                serializer.Serialize(m, args);
 
                 ret = _ref.InvokeProvideChipData(_ref.DutId, "CryptokiCall",
                       "GenerateKeyPair", m.ToArray());
@@ -337,7 +337,7 @@ namespace AlgoBase
             using (MemoryStream m = new MemoryStream(ret))
             {
 
-                object[] o = binSer.Deserialize(m) as object[];
+                object[] o = serializer.Deserialize(m) as object[];
                 if (o != null)
                 {
                     tmp[0] = (string)o[0];
@@ -374,11 +374,11 @@ namespace AlgoBase
                 data
             };
 
-            XmlSerializer binSer = new XmlSerializer(typeof(object[]));
+            XmlSerializer serializer = new XmlSerializer(typeof(object[]));
 
             using (MemoryStream m = new MemoryStream())
             {
-                binSer.Serialize(m, args);
+                serializer.Serialize(m, args);
 
                 ret = _ref.InvokeProvideChipData(_ref.DutId, "CryptokiCall",
                       operation, m.ToArray());
@@ -393,11 +393,11 @@ namespace AlgoBase
         {
             byte[] ret;
 
-            XmlSerializer binSer = new XmlSerializer(typeof(object[]));
+            XmlSerializer serializer = new XmlSerializer(typeof(object[]));
 
             using (MemoryStream m = new MemoryStream())
             {
-                binSer.Serialize(m, args);
+                serializer.Serialize(m, args);
 
                 ret = _ref.InvokeProvideChipData(_ref.DutId, "CryptokiCall",
                     "CreateMechanism", m.ToArray());
@@ -442,11 +442,11 @@ namespace AlgoBase
                 handle,
             };
 
-            XmlSerializer binSer = new XmlSerializer(typeof(object[]));
+            XmlSerializer serializer = new XmlSerializer(typeof(object[]));
 
             using (MemoryStream m = new MemoryStream())
             {
-                binSer.Serialize(m, args);
+                serializer.Serialize(m, args);
                 _ref.InvokeProvideChipData(_ref.DutId, "CryptokiCall",
                     "DeleteMechanism", m.ToArray());
             }

@@ -428,34 +428,34 @@ namespace AlgoBase
                                                 IList<DataIO.Viper.DriverInterface.Driver.IRun> post,
                                                 IList<DataIO.Viper.DriverInterface.Driver.IRun> postSet2)
         {
-            bool testSuccess = false;
+            bool errorFound = false;
 
             int n = pre.Count;
             for (int i = 0; i < n; i++)
             {
-                if (pre[i].Validate(errors)) testSuccess = true;
+                if (pre[i].Validate(errors)) errorFound = true;
             }
 
             n = preSet2.Count;
             for (int i = 0; i < n; i++)
             {
-                if (preSet2[i].Validate(errors)) testSuccess = true;
+                if (preSet2[i].Validate(errors)) errorFound = true;
             }
 
             n = post.Count;
             for (int i = 0; i < n; i++)
             {
-                if (post[i].Validate(errors)) testSuccess = true;
+                if (post[i].Validate(errors)) errorFound = true;
             }
 
             n = postSet2.Count;
             for (int i = 0; i < n; i++)
             {
                 if (postSet2[i].Validate(errors))
-                    testSuccess = true;
+                    errorFound = true;
             }
 
-            return testSuccess;
+            return errorFound;
         }
 
         /// <summary>

@@ -14,13 +14,13 @@ namespace AlgoBase
             Array.Copy(mbAppBytes, 48, exec_info, 0, 64);
 
             api.MBControl(AlgoPhy.MBControlE.Reset, true);
-            UInt32 test0 = BitConverter.ToUInt32(mbAppBytes, 0);
-            if (test0 == 0xB0000000)
+            UInt32 startCode = BitConverter.ToUInt32(mbAppBytes, 0);
+            if (startCode == 0xB0000000)
             {
                 // NonVolatile: internal BRAM.
                 api.MBWriteMemory(mbAppBytes, 0, true);
             }
-            else if (test0 == 0xB0003E00)
+            else if (startCode == 0xB0003E00)
             {
                 // Volatile: DRAM
                 if (!(api is AlgoPhy.IAlgoFpgaMB3_V03))
@@ -50,21 +50,21 @@ namespace AlgoBase
         /// <param name="api"></param>
         public static void HandshakeWithMbCodeAtStartup(uint addressData, uint addressStatus, uint addressCommand, AlgoPhy.IAlgoFpgaApi api)
         {
-            uint MbStatus = api.MBReadMemory(addressData, false);           // dummy MB read, needed for MB initialization
+            uint mbStatus = api.MBReadMemory(addressData, false);           // dummy MB read, needed for MB initialization
             uint accessInterval = 10;        // number of MB-read attempts until MB-execution has to be initialized
 
             // search for correct status for the next x-times
             for (int i = 0; i < accessInterval; i++)
             {
-                MbStatus = api.MBReadMemory(addressStatus, false);
-                if (MbStatus == 0x120055AAu)
+                mbStatus = api.MBReadMemory(addressStatus, false);
+                if (mbStatus == 0x120055AAu)
                 {
                     break;
                 }
             }
 
             // check code
-            if (MbStatus != 0x120055AAu)
+            if (mbStatus != 0x120055AAu)
             {
                 throw new ViperExceptions.ViperException(ErrorCodes.AdaptorNotMatching, " MB - ByteCode did not start up. ");
             }
@@ -73,15 +73,15 @@ namespace AlgoBase
             api.MBWriteMemory(15u, addressCommand, false);
             for (int i = 0; i < accessInterval; i++)
             {
-                MbStatus = api.MBReadMemory(addressStatus, false);
-                if (MbStatus == 0x6700AA55u)
+                mbStatus = api.MBReadMemory(addressStatus, false);
+                if (mbStatus == 0x6700AA55u)
                 {
                     break;
                 }
             }
 
             // check for changed status
-            if (MbStatus != 0x6700AA55u)
+            if (mbStatus != 0x6700AA55u)
             {
                 throw new ViperExceptions.ViperException(ErrorCodes.AdaptorNotMatching, " MB - ByteCode did not react to first initial handshake. ");
             }
@@ -90,15 +90,15 @@ namespace AlgoBase
             api.MBWriteMemory(0u, addressCommand, false);
             for (int i = 0; i < accessInterval; i++)
             {
-                MbStatus = api.MBReadMemory(addressStatus, false);
-                if (MbStatus == 0u)
+                mbStatus = api.MBReadMemory(addressStatus, false);
+                if (mbStatus == 0u)
                 {
                     break;
                 }
             }
 
             // check for second (back-)changed status
-            if (MbStatus != 0u)
+            if (mbStatus != 0u)
             {
                 throw new ViperExceptions.ViperException(ErrorCodes.AdaptorNotMatching, " MB - ByteCode did not react to second initial handshake. ");
             }

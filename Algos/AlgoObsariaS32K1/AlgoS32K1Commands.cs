@@ -32,11 +32,11 @@ namespace AlgoObsariaS32K1
         /// <summary>
         /// Creates ObsariaAlgo specific commands object. 	/// 
         /// </summary>
-        /// <param name="fpgaFpgaApi"></param>
+        /// <param name="fpgaApi"></param>
         /// <param name="parameters"></param>
-        public AlgoS32K1Commands(IAlgoFpgaApi fpgaFpgaApi, S32K1Params parameters)
+        public AlgoS32K1Commands(IAlgoFpgaApi fpgaApi, S32K1Params parameters)
         {
-            _fpgaApi = fpgaFpgaApi;
+            _fpgaApi = fpgaApi;
             _params = parameters;
 
             _maxDataPacketSize = _params.FlexRamSize / 4;
@@ -156,8 +156,8 @@ namespace AlgoObsariaS32K1
                         else
                         {
                             //EXEC_PGM_SECTION..  We need to send the number of words (rounded up) to program.. 
-                            uint num_words = memDescriptor.Interleaved ? (numBytes / 16) : (numBytes / 8);
-                            retError = _params.AlgoSwdDesignS32K1.SWD_ExecutePgmSectionCommand(startAddress + idxNo, buff, num_words);
+                            uint currNumWords = memDescriptor.Interleaved ? (numBytes / 16) : (numBytes / 8);
+                            retError = _params.AlgoSwdDesignS32K1.SWD_ExecutePgmSectionCommand(startAddress + idxNo, buff, currNumWords);
                         }
 
                         if (retError)
@@ -393,13 +393,13 @@ namespace AlgoObsariaS32K1
                 //Similar to the skp model...  Write the address interval once every... 
                 if ((i == 0) || (i % SwdRegisterBits.SWD_AP_INC_WINDOW == 0))
                 {
-                    uint temp_idr = 0;
+                    uint dummyData = 0;
                     _params.AlgoSwdDesignS32K1.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, deviceStartAddress + i);
 
                     //Hack to make algo more robust...
                     //We can improve transaction speed by adding an (!=0) here... but this is the first data, 
                     //need to do the dummy read for the offset that's about to happen on the next time around the loop... 
-                    _params.AlgoSwdDesignS32K1.SWD_Read32(SwdCommand.SWD_AP_DRW_RD, ref temp_idr);
+                    _params.AlgoSwdDesignS32K1.SWD_Read32(SwdCommand.SWD_AP_DRW_RD, ref dummyData);
                 }
 
                 readBytes = SwdRegisterBits.SWD_AP_INC_WINDOW;

@@ -19,7 +19,7 @@ namespace AlgoObsariaS32K1
     /// </summary>
     public class AlgoS32K1EeeProm : MemoryRegionV4, IRegionValidation
     {
-        protected static readonly DAIOLogger LoggerTest = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
         #region Constructor
         /// <summary>

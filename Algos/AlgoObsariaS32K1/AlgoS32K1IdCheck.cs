@@ -69,7 +69,7 @@ namespace AlgoObsariaS32K1
         public void Run()
         {
             uint addr, data = 0;
-            uint sd12096 = 0, sd9564 = 0, sd6332 = 0, sd310 = 0;
+            uint uidHigh = 0, uidMidHigh = 0, uidMidLow = 0, uidLow = 0;
             uint expected, mask;
 
             // Read CPUID
@@ -110,20 +110,20 @@ namespace AlgoObsariaS32K1
             _s32KData.SystemDeviceId = data;
 
             // Read unique ID
-            if (_params.AlgoSwdDesignS32K1.SWD_ReadMem(ref sd12096, S32K1Registers.SIM_UIDH_ADDR, ""))
+            if (_params.AlgoSwdDesignS32K1.SWD_ReadMem(ref uidHigh, S32K1Registers.SIM_UIDH_ADDR, ""))
                 throw new ViperException(ErrorCodes.SwdReadError, $"DUT {_params.DutId} Unique ID127_96 read failed.");
-            if (_params.AlgoSwdDesignS32K1.SWD_ReadMem(ref sd9564, S32K1Registers.SIM_UIDMH_ADDR, ""))
+            if (_params.AlgoSwdDesignS32K1.SWD_ReadMem(ref uidMidHigh, S32K1Registers.SIM_UIDMH_ADDR, ""))
                 throw new ViperException(ErrorCodes.SwdReadError, $"DUT {_params.DutId} Unique ID95_64 read failed.");
-            if (_params.AlgoSwdDesignS32K1.SWD_ReadMem(ref sd6332, S32K1Registers.SIM_UIDML_ADDR, ""))
+            if (_params.AlgoSwdDesignS32K1.SWD_ReadMem(ref uidMidLow, S32K1Registers.SIM_UIDML_ADDR, ""))
                 throw new ViperException(ErrorCodes.SwdReadError, $"DUT {_params.DutId} Unique ID63_32 read failed.");
-            if (_params.AlgoSwdDesignS32K1.SWD_ReadMem(ref sd310, S32K1Registers.SIM_UIDL_ADDR, ""))
+            if (_params.AlgoSwdDesignS32K1.SWD_ReadMem(ref uidLow, S32K1Registers.SIM_UIDL_ADDR, ""))
                 throw new ViperException(ErrorCodes.SwdReadError, $"DUT {_params.DutId} Unique ID31_0 read failed.");
 
             _s32KData.UniqueDeviceId = new byte[16];
-            Array.Copy(BitConverter.GetBytes(sd310), 0, _s32KData.UniqueDeviceId, 0, 4);
-            Array.Copy(BitConverter.GetBytes(sd6332), 0, _s32KData.UniqueDeviceId, 4, 4);
-            Array.Copy(BitConverter.GetBytes(sd9564), 0, _s32KData.UniqueDeviceId, 8, 4);
-            Array.Copy(BitConverter.GetBytes(sd12096), 0, _s32KData.UniqueDeviceId, 12, 4);
+            Array.Copy(BitConverter.GetBytes(uidLow), 0, _s32KData.UniqueDeviceId, 0, 4);
+            Array.Copy(BitConverter.GetBytes(uidMidLow), 0, _s32KData.UniqueDeviceId, 4, 4);
+            Array.Copy(BitConverter.GetBytes(uidMidHigh), 0, _s32KData.UniqueDeviceId, 8, 4);
+            Array.Copy(BitConverter.GetBytes(uidHigh), 0, _s32KData.UniqueDeviceId, 12, 4);
 
             S32K1Helper.GetFlexMemoryInfo(_params, _s32KData);
         }

@@ -51,7 +51,7 @@ namespace AlgoObsariaS32K1
 
         #endregion Constructors
 
-        protected static readonly DAIOLogger LoggerTest = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
 
 
 

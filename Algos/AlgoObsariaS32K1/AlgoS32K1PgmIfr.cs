@@ -16,7 +16,7 @@ namespace AlgoObsariaS32K1
     /// </summary>
     public class AlgoS32K1PgmIfr : MemoryRegionV4, IRegionValidation
     {
-        protected static readonly DAIOLogger LoggerTest = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
         /// <summary>
         /// Constructor.
         /// </summary>

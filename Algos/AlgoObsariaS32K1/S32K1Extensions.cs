@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace AlgoObsariaS32K1
 {
-    public static class S12K1Extensions
+    public static class S32K1Extensions
     {
         public static IEnumerable<byte> AppendPadding(this IEnumerable<byte> items, int totalCount, byte paddingItem)
         {
