@@ -183,7 +183,7 @@ namespace AlgoObsariaS32K1
             switch (S32K1Helper.GetS32K1Subseries(SdId))
             {
                 case S32K1Subseries.S32K11x:
-                    S32K1Params.ApCswInitValue = 0x03000040;
+                    S32K1Params.ApCswInitValue = S32K1Const.APCSW_INIT_S32K11X;
                     S32K1Params.FlexRamSize = 0x00000800;
                     S32K1Params.DePartSettings = new Dictionary<byte, uint>()
                     {
@@ -200,7 +200,7 @@ namespace AlgoObsariaS32K1
                     };
                     break;
                 case S32K1Subseries.S32K14x:
-                    S32K1Params.ApCswInitValue = 0x23000040;
+                    S32K1Params.ApCswInitValue = S32K1Const.APCSW_INIT_S32K14X;
                     S32K1Params.FlexRamSize = 0x00001000;
                     S32K1Params.EeeSizeSettings = new Dictionary<byte, uint>()
                     {
@@ -248,12 +248,14 @@ namespace AlgoObsariaS32K1
                 new AlgoSwdDesignObsariaS32K1.AlgoSwdDesignS32K1(FpgaApi, S32K1Params.FlexRamSize / 4);
             
             S32K1Params.CodeFlashArea = new MemoryDescriptor(S32K1NvmTypes.ProgramFlash, 0x00000000, CodeFlashAreaSize,
-                CodeFlashAreaSectorSize, 8, CodeFlashAreaInterLeaved);
-            S32K1Params.DataFlashArea = new MemoryDescriptor(S32K1NvmTypes.DataFlash, 0x10000000, DataFlashAreaSize,
-                DataFlashAreaSectorSize, 8, DataFlashAreaInterLeaved);
-            S32K1Params.EmulatedEEPromArea = new MemoryDescriptor(S32K1NvmTypes.EeeProm, 0x14000000, S32K1Params.FlexRamSize, 4, 4,
+                CodeFlashAreaSectorSize, S32K1Const.FTFC_PHRASE_SIZE, CodeFlashAreaInterLeaved);
+            S32K1Params.DataFlashArea = new MemoryDescriptor(S32K1NvmTypes.DataFlash, S32K1Const.FLEXNVM_START_ADDRESS, DataFlashAreaSize,
+                DataFlashAreaSectorSize, S32K1Const.FTFC_PHRASE_SIZE, DataFlashAreaInterLeaved);
+            S32K1Params.EmulatedEEPromArea = new MemoryDescriptor(S32K1NvmTypes.EeeProm, S32K1Const.FLEXRAM_START_ADDRESS, S32K1Params.FlexRamSize,
+                S32K1Const.FTFC_LONGWORD_SIZE, S32K1Const.FTFC_LONGWORD_SIZE,
                 false);
-            S32K1Params.ProgramIfr = new MemoryDescriptor(S32K1NvmTypes.ProgramIfr, 0x180003C0, 0x40, 8, 8,
+            S32K1Params.ProgramIfr = new MemoryDescriptor(S32K1NvmTypes.ProgramIfr, S32K1Const.PF_IFR_START_ADDRESS, S32K1Const.PF_IFR_SIZE,
+                S32K1Const.PF_IFR_RECORD_SIZE, S32K1Const.PF_IFR_RECORD_SIZE,
                 false);
             AlgoS32K1Data = new AlgoS32K1Data();
             AlgoS32K1Data.Init(this);

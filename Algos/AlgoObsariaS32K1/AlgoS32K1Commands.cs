@@ -51,12 +51,12 @@ namespace AlgoObsariaS32K1
         {
             if (memDescriptor.NvmType == S32K1NvmTypes.DataFlash)
             {
-                sectorStartAddress -= 0x10000000;
-                sectorStartAddress += 0x00800000;
+                sectorStartAddress -= S32K1Const.FLEXNVM_START_ADDRESS;
+                sectorStartAddress += S32K1Const.FLEXNVM_BASE_OFFSET;
             }
 
             return
-                _params.AlgoSwdDesignS32K1.SWD_ExecuteFlashCommand(0x09, sectorStartAddress, 0, 0);
+                _params.AlgoSwdDesignS32K1.SWD_ExecuteFlashCommand((byte)FlashCommand.EraseSector, sectorStartAddress, 0, 0);
         }
 
         //returns true if error.
@@ -138,8 +138,8 @@ namespace AlgoObsariaS32K1
                 case S32K1NvmTypes.DataFlash:
                     //Partition memory seems to end at 0x1003C5FF
                     //Valid address range are 0x1000_0000, 0x1003_C5FF
-                    startAddress -= 0x10000000;
-                    startAddress += 0x00800000;
+                    startAddress -= S32K1Const.FLEXNVM_START_ADDRESS;
+                    startAddress += S32K1Const.FLEXNVM_BASE_OFFSET;
 
                     while (remainingBytes > 0)
                     {
@@ -187,8 +187,8 @@ namespace AlgoObsariaS32K1
                             //wait for flash... 
                             retError = _params.AlgoSwdDesignS32K1.SWD_CompareMem(
                                 S32K1Registers.FTFC_FSTAT_ADDRESS,
-                                0x100,
-                                0x100,
+                                S32K1Const.FSTAT32_EEERDY_MASK,
+                                S32K1Const.FSTAT32_EEERDY_MASK,
                                 5);
                         }
 
@@ -250,7 +250,7 @@ namespace AlgoObsariaS32K1
 
         public void VerifyPifr(uint startAddress, uint areaSize, byte[] buffer)
         {
-            uint readOnceAddress = (startAddress - 0x180003C0) / 8;
+            uint readOnceAddress = (startAddress - S32K1Const.PF_IFR_START_ADDRESS) / S32K1Const.PF_IFR_RECORD_SIZE;
             byte[] readbuff = new byte[areaSize];
 
             bool retError = _params.AlgoSwdDesignS32K1.SWD_ExecuteRdOnceCommand(readOnceAddress, readbuff, areaSize);
@@ -275,7 +275,7 @@ namespace AlgoObsariaS32K1
 
         public void ProgramPifr(uint startAddress, uint areaSize, byte[] buffer)
         {
-            uint progOnceAddress = (startAddress - 0x180003C0) / 8;
+            uint progOnceAddress = (startAddress - S32K1Const.PF_IFR_START_ADDRESS) / S32K1Const.PF_IFR_RECORD_SIZE;
             byte[] progbuff = new byte[areaSize];
             Array.Copy(buffer, 0, progbuff, 0, areaSize);
 
@@ -298,7 +298,7 @@ namespace AlgoObsariaS32K1
             if (areaSize % 4 != 0)
             {
                 deviceBytesToProgram = ((areaSize) / 4 + 1) * 4;
-                dataBuffer = buffer.AppendPadding((int)deviceBytesToProgram, 0xFF).ToArray();
+                dataBuffer = buffer.AppendPadding((int)deviceBytesToProgram, S32K1Const.FLASH_BLANK_BYTE).ToArray();
             }
             else
             {
@@ -310,8 +310,8 @@ namespace AlgoObsariaS32K1
             //Valid address range are 0x1000_0000, 0x1003_C5FF
             if (memDescriptor.NvmType == S32K1NvmTypes.DataFlash)
             {
-                startAddress -= 0x10000000;
-                startAddress += 0x00800000;
+                startAddress -= S32K1Const.FLEXNVM_START_ADDRESS;
+                startAddress += S32K1Const.FLEXNVM_BASE_OFFSET;
             }
 
             uint numBytes = 0;
@@ -367,7 +367,7 @@ namespace AlgoObsariaS32K1
 
             for (int i = 0; i < areaSize; i++)
             {
-                if (readbuff[i] != 0xFF)
+                if (readbuff[i] != S32K1Const.FLASH_BLANK_BYTE)
                 {
                     blockIsBlank = true;
                     break;
@@ -449,7 +449,7 @@ namespace AlgoObsariaS32K1
             if (buffer.Length % memDescriptor.MinWriteUnit != 0)
             {
                 uint size = (((uint)buffer.Length / memDescriptor.MinWriteUnit) + 1) * memDescriptor.MinWriteUnit;
-                var dataBuffer = buffer.AppendPadding((int)size, 0xFF).ToArray();
+                var dataBuffer = buffer.AppendPadding((int)size, S32K1Const.FLASH_BLANK_BYTE).ToArray();
 
                 WriteBlock(memDescriptor,
                     startAddress,

@@ -178,7 +178,7 @@ namespace AlgoObsariaS32K1
                 S32K1Helper.WriteDebugLine($"   DUT { _params.DutId}  * SWD Write * - BeginRange {region.Name}, SliceIndex=0x{startSliceIndex:X}, SliceSize=0x{region.SliceSizeBytes:X}, ProgMinsize=0x{region.SubRangeMinSize:X}");
                 if (!_s32KData.EeeReady)
                 {
-                    var resp = _params.AlgoSwdDesignS32K1.SWD_ExecuteFlashCommand(0x81, 0, 0, 0);
+                    var resp = _params.AlgoSwdDesignS32K1.SWD_ExecuteFlashCommand((byte)FlashCommand.SetFlexRam, 0, 0, 0);
                     if (resp)
                     {
                         throw new ViperException(ErrorCodes.ExceptionDB, $"DUT {_params.DutId} Operation <SetFlexRam> failed.");
@@ -351,7 +351,7 @@ namespace AlgoObsariaS32K1
 
                 if (!_s32KData.EeeReady)
                 {
-                    var resp = _params.AlgoSwdDesignS32K1.SWD_ExecuteFlashCommand(0x81, 0, 0, 0);
+                    var resp = _params.AlgoSwdDesignS32K1.SWD_ExecuteFlashCommand((byte)FlashCommand.SetFlexRam, 0, 0, 0);
                     if (resp)
                     {
                         throw new ViperException(ErrorCodes.ExceptionDB, $"DUT {_params.DutId} Operation <SetFlexRam> failed.");
@@ -506,7 +506,7 @@ namespace AlgoObsariaS32K1
                 _startOffset = (uint)(startSliceIndex * (long)region.SliceSizeBytes);
                 if (!_s32KData.EeeReady)
                 {
-                    var resp = _params.AlgoSwdDesignS32K1.SWD_ExecuteFlashCommand(0x81, 0, 0, 0);
+                    var resp = _params.AlgoSwdDesignS32K1.SWD_ExecuteFlashCommand((byte)FlashCommand.SetFlexRam, 0, 0, 0);
                     if (resp)
                     {
                         throw new ViperException(ErrorCodes.ExceptionDB, $"DUT {_params.DutId} Operation <SetFlexRam> failed.");

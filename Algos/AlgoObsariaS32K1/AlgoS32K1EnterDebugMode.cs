@@ -160,15 +160,15 @@ namespace AlgoObsariaS32K1
             }
 
             uint expectedId;
-            if ((_params.SdId & 0x0F000000) >> 24 == 1)
-                expectedId = 0x001C0020;
+            if (S32K1Helper.GetS32K1Subseries(_params.SdId) == S32K1Subseries.S32K11x)
+                expectedId = S32K1Const.MDMAP_ID_S32K11X;
             else
-                expectedId = 0x001C0000;
+                expectedId = S32K1Const.MDMAP_ID_S32K14X;
 
             _params.AlgoSwdDesignS32K1.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, (apSel << 24) | 0xF0);
             _params.AlgoSwdDesignS32K1.SWD_Read32(SwdCommand.SWD_AP_IDR_RD, ref id);
 
-            result = _params.AlgoSwdDesignS32K1.SWD_Compare32(SwdCommand.SWD_DP_RDBUFF_RD, expectedId, 0x0FFFFFFF);
+            result = _params.AlgoSwdDesignS32K1.SWD_Compare32(SwdCommand.SWD_DP_RDBUFF_RD, expectedId, S32K1Const.MDMAP_ID_COMP_MASK);
             if (result)
             {
                 _params.AlgoSwdDesignS32K1.SWD_Read32(SwdCommand.SWD_DP_RDBUFF_RD, ref id);

@@ -42,7 +42,7 @@ namespace AlgoObsariaS32K1
 
             Logger.Info($"   DUT {_params.DutId} - Erase Flash   ");
 
-            if (_params.AlgoSwdDesignS32K1.SWD_ExecuteFlashCommand(0x44, 0, 0, 0))
+            if (_params.AlgoSwdDesignS32K1.SWD_ExecuteFlashCommand((byte)FlashCommand.EraseAllBlock, 0, 0, 0))
                 throw new ViperException(ErrorCodes.SwdWriteError, $"DUT {_params.DutId} Erase All Blocks command failed.");
         }
 

@@ -91,12 +91,12 @@ namespace AlgoObsariaS32K1
             {
                 if (RevisionIdSelect)
                 {
-                    expected |= ((uint)RevId << 12);
-                    mask |= 0x0000F000;
+                    expected |= ((uint)RevId << S32K1Const.SDID_REVISION_SHIFT);
+                    mask |= S32K1Const.SDID_REVISION_MASK;
                 }
 
                 if (!FeaturesCheck)
-                    mask &= 0xFFFFFF7F;
+                    mask &= ~S32K1Const.SDID_FEATURES_MASK;
             }
             else
             {
@@ -119,7 +119,7 @@ namespace AlgoObsariaS32K1
             if (_params.AlgoSwdDesignS32K1.SWD_ReadMem(ref uidLow, S32K1Registers.SIM_UIDL_ADDR, ""))
                 throw new ViperException(ErrorCodes.SwdReadError, $"DUT {_params.DutId} Unique ID31_0 read failed.");
 
-            _s32KData.UniqueDeviceId = new byte[16];
+            _s32KData.UniqueDeviceId = new byte[S32K1Const.UNIQUE_ID_SIZE];
             Array.Copy(BitConverter.GetBytes(uidLow), 0, _s32KData.UniqueDeviceId, 0, 4);
             Array.Copy(BitConverter.GetBytes(uidMidLow), 0, _s32KData.UniqueDeviceId, 4, 4);
             Array.Copy(BitConverter.GetBytes(uidMidHigh), 0, _s32KData.UniqueDeviceId, 8, 4);

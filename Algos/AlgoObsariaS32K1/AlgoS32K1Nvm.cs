@@ -116,8 +116,8 @@ namespace AlgoObsariaS32K1
                 // Translate the address into the flash command address space, if DataFlash
                 if (_memDescriptor.NvmType == S32K1NvmTypes.DataFlash)
                 {
-                    startOffset -= 0x10000000;
-                    startOffset += 0x800000;
+                    startOffset -= S32K1Const.FLEXNVM_START_ADDRESS;
+                    startOffset += S32K1Const.FLEXNVM_BASE_OFFSET;
                 }
 
                 S32K1Helper.WriteDebugLine($"   DUT {_params.DutId}  WRITE: startAddress:0x{startOffset:X} - endAddress=0x{startOffset + length - 1:X8}");
@@ -159,7 +159,7 @@ namespace AlgoObsariaS32K1
                 // Otherwise, FlexRAM is set here.
                 if (!_s32KData.RamReady)
                 {
-                    if (_params.AlgoSwdDesignS32K1.SWD_ExecuteFlashCommand(0x81, 0xFF0000, 0x00000000, 0x00000000))
+                    if (_params.AlgoSwdDesignS32K1.SWD_ExecuteFlashCommand((byte)FlashCommand.SetFlexRam, 0xFF0000, 0x00000000, 0x00000000))
                     {
                         throw new ViperException(ErrorCodes.Failed, $"DUT {_params.DutId} Operation <SetFlexRam> failed.");
                     }
@@ -269,8 +269,8 @@ namespace AlgoObsariaS32K1
                     // Translate the address into the flash command address space, if DataFlash
                     if (_memDescriptor.NvmType == S32K1NvmTypes.DataFlash)
                     {
-                        startOffset -= 0x10000000u;
-                        startOffset += 0x800000u;
+                        startOffset -= S32K1Const.FLEXNVM_START_ADDRESS;
+                        startOffset += S32K1Const.FLEXNVM_BASE_OFFSET;
                     }
                     S32K1Helper.WriteDebugLine($"   DUT {_params.DutId}  PGMCHK: startAddress=0x{startOffset:X}, areaLength=0x{length:X}");
                     _params.AlgoSwdDesignS32K1.SWD_StartPgmChkBlockDma(startOffset, length);

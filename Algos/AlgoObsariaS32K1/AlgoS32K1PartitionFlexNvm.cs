@@ -102,7 +102,7 @@ namespace AlgoObsariaS32K1
                     fccob4_5 |= (uint)(DePartSetting & 0xF) << 16;                                  // FCCOB5
 
                     S32K1Helper.WriteDebugLine($"   DUT {_params.DutId}  * FCCOB1_3 * =0x{fccob1_3:X6}, FCCOB4_5=0x{fccob4_5:X8}") ;
-                    if (_params.AlgoSwdDesignS32K1.SWD_ExecuteFlashCommand(0x80, fccob1_3, fccob4_5, 0x00000000))
+                    if (_params.AlgoSwdDesignS32K1.SWD_ExecuteFlashCommand((byte)FlashCommand.ProgramPartition, fccob1_3, fccob4_5, 0x00000000))
                     {
                         throw new ViperException(ErrorCodes.Failed, $"DUT {_params.DutId} Program Partition command failed. Make sure that Mass Erase is enabled and try again.");
                     }

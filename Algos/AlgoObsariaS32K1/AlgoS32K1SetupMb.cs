@@ -61,39 +61,39 @@ namespace AlgoObsariaS32K1
         private void HandshakeWithMbCodeAtStartup()
         {
             /* IMPORTANT: Notify MB of params needed for programming initialization (SCK Frequency). */
-            _fpgaApi.MBWriteMemory(_params.McuSckFrequencyInMhz, 0x1FE8, false);
+            _fpgaApi.MBWriteMemory(_params.McuSckFrequencyInMhz, AlgoSwdDesignS32K1.MbRegister.MB_SPEED_PARAM, false);
 
-            UInt32 result = _fpgaApi.MBReadMemory(0x1FEC, false);
+            UInt32 result = _fpgaApi.MBReadMemory(AlgoSwdDesignS32K1.MbRegister.MB_DATA, false);
             for (int timeout = 0; timeout < 20; ++timeout)
             {
-                result = _fpgaApi.MBReadMemory(0x1FFC, false);
-                if (result == 0x120055AA)
+                result = _fpgaApi.MBReadMemory(AlgoSwdDesignS32K1.MbRegister.MB_STATUS_WORD, false);
+                if (result == AlgoSwdDesignS32K1.MbRegister.HS_CODE1)
                     break;
             }
-            if (result != 0x120055AA)
+            if (result != AlgoSwdDesignS32K1.MbRegister.HS_CODE1)
             {
                 throw new ViperException(ErrorCodes.CommunicationFail,
                     $"DUT {_params.DutId}: S32K1-SWD MB - ByteCode did not start up. ");
             }
 
             //Handshake 1: send the startup request.
-            _fpgaApi.MBWriteMemory(0xF, 0x1FF8, false);
+            _fpgaApi.MBWriteMemory(0xF, AlgoSwdDesignS32K1.MbRegister.MB_COMMAND_WORD, false);
             //Wait until repsonse to request is received
             for (int timeout = 0; timeout < 10; ++timeout)
             {
-                result = _fpgaApi.MBReadMemory(0x1FFC, false);
-                if (result == 0x6700AA55)
+                result = _fpgaApi.MBReadMemory(AlgoSwdDesignS32K1.MbRegister.MB_STATUS_WORD, false);
+                if (result == AlgoSwdDesignS32K1.MbRegister.HS_CODE2)
                     break;
             }
-            if (result != 0x6700AA55)
+            if (result != AlgoSwdDesignS32K1.MbRegister.HS_CODE2)
             {
                 throw new ViperException(ErrorCodes.CommunicationFail,
                     $"Dut {_params.DutId}: S32K1-SWD MB - ByteCode did not react to first initial handshake. ");
             }
             //De-assert the handshake request.
-            _fpgaApi.MBWriteMemory(0, 0x1FF8, false);
+            _fpgaApi.MBWriteMemory(0, AlgoSwdDesignS32K1.MbRegister.MB_COMMAND_WORD, false);
             //Read back the response after the de-assert.
-            result = _fpgaApi.MBReadMemory(0x1FFC, false);
+            result = _fpgaApi.MBReadMemory(AlgoSwdDesignS32K1.MbRegister.MB_STATUS_WORD, false);
         }
 
         #region original class methods
