@@ -39,8 +39,8 @@ namespace AlgoObsariaS32K1
                                                 IAlgoFpgaApi api,
                                                 S32K1Params parameters,
                                                 AlgoS32K1Data s32KData) :
-                                                 base(name, (long)(memDescriptor.Size / memDescriptor.SectorSize), (long)memDescriptor.SectorSize, 0, 0xFF, minSubRangeSize, false,
-                                                     (long)memDescriptor.BaseAddress, regionFeature)
+                                                 base(name, memDescriptor.Size / memDescriptor.SectorSize, memDescriptor.SectorSize, 0, 0xFF, minSubRangeSize, false,
+                                                     memDescriptor.BaseAddress, regionFeature)
         {
             Operations.Add(new AlgoS32K1WriteEmulatedEeprom(api, parameters, s32KData, memDescriptor));
             Operations.Add(new AlgoS32K1ReadEmulatedEeprom(api, parameters, s32KData, memDescriptor));
@@ -299,16 +299,16 @@ namespace AlgoObsariaS32K1
                 S32K1Helper.WriteDebugLine($"   DUT { _params.DutId}  ****   SWD Verify **** - Verify @ 0x{_startOffset:X} ");
                 S32K1Helper.WriteDebugLine($"   DUT { _params.DutId}  ****   SWD Verify **** - Length:0x{slice.Length:X}, NumOfSlice:0x{slice.NumberOfSlices:X}, SliceOffset:0x{slice.SliceOffset:X} ");
 
-                var writeAddress = _startOffset;
+                var verifyAddress = _startOffset;
                 var dataLen = (uint)slice.Length;
-                var rx = (uint)0;
-                Logger.Info($"   DUT { _params.DutId}  ****   SWD Verify **** - Start address: 0x{writeAddress:X8} - EndAddress 0x{writeAddress + dataLen - 1:X8} ");
+                var rx = 0u;
+                Logger.Info($"   DUT { _params.DutId}  ****   SWD Verify **** - Start address: 0x{verifyAddress:X8} - EndAddress 0x{verifyAddress + dataLen - 1:X8} ");
                 var windowSize = SwdRegisterBits.SWD_AP_INC_WINDOW;
                 for (var ingestedBytes = 0u; ingestedBytes < dataLen; ingestedBytes += windowSize)
                 {
                     if (ingestedBytes == 0 || ingestedBytes % SwdRegisterBits.SWD_AP_INC_WINDOW == 0)//if we go above the autoincrement window, set the target address again.
                     {
-                        _params.AlgoSwdDesignS32K1.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, writeAddress + ingestedBytes);
+                        _params.AlgoSwdDesignS32K1.SWD_Write32(SwdCommand.SWD_AP_TAR_WR, verifyAddress + ingestedBytes);
                         _params.AlgoSwdDesignS32K1.SWD_Read32(SwdCommand.SWD_AP_DRW_RD, ref rx);
                     }
                     if (ingestedBytes + SwdRegisterBits.SWD_AP_INC_WINDOW > dataLen)

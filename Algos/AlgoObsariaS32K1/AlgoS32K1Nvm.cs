@@ -131,7 +131,7 @@ namespace AlgoObsariaS32K1
 
                 if (ret != 0)
                 { // Check for potential errors in SWD_MbWaitDma command
-                    throw new ViperException(ErrorCodes.ProgrammingFailed, $"DUT {_params.DutId}: Program Flash failed with error {Enum.GetName(typeof(S32KStatusCode), ret)} (0x{(uint)ret:X}) in address range 0x{_startOffset:X}-0x{_startOffset + slice.Length - 1:X}.");
+                    throw new ViperException(ErrorCodes.ProgrammingFailed, $"DUT {_params.DutId}: Program Flash failed with error {Enum.GetName(typeof(S32KStatusCode), ret)} (0x{ret:X}) in address range 0x{_startOffset:X}-0x{_startOffset + slice.Length - 1:X}.");
                 }
 
                 S32K1Helper.WriteDebugLine($"   DUT {_params.DutId}  EndWrite: NumberOfSlices=0x{slice.NumberOfSlices:X} Length=0x{slice.Length:X}, SliceOffset=0x{slice.SliceOffset:X}");
@@ -255,7 +255,7 @@ namespace AlgoObsariaS32K1
                 S32K1Helper.WriteDebugLine($"   DUT {_params.DutId}  ****   SWD Verify **** - Verify @ 0x{_startOffset:X} ");
                 S32K1Helper.WriteDebugLine($"   DUT {_params.DutId}  ****   SWD Verify **** - Length:0x{slice.Length:X}, NumOfSlices:0x{slice.NumberOfSlices:X}, SliceOffset:0x{slice.SliceOffset:X} ");
 
-                uint startOffset = (uint)_startOffset;
+                uint startOffset = _startOffset;
                 uint length = (uint)slice.Length;
                 S32K1Helper.WriteDebugLine($"   DUT {_params.DutId}  ****   SWD Verify **** - startAddress:0x{startOffset:X} - endAddress=0x{startOffset + length - 1:X8}");
 

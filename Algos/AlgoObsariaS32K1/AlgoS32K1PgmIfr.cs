@@ -34,9 +34,9 @@ namespace AlgoObsariaS32K1
             IAlgoFpgaApi api,
             S32K1Params parameters,
             AlgoS32K1Data s32KData)
-            : base(name, (long)(memDescriptor.Size / memDescriptor.SectorSize),
-                (long)memDescriptor.SectorSize, 0, 0xFF, minSubRangeSize, false,
-                (long)memDescriptor.BaseAddress, regionFeature)
+            : base(name, memDescriptor.Size / memDescriptor.SectorSize,
+                memDescriptor.SectorSize, 0, 0xFF, minSubRangeSize, false,
+                memDescriptor.BaseAddress, regionFeature)
         {
             Operations.Add(new AlgoS32K1WriteProgramIfr(api, parameters, s32KData, memDescriptor));
             Operations.Add(new AlgoS32K1ReadProgramIfr(api, parameters, s32KData, memDescriptor));

@@ -96,8 +96,6 @@ namespace AlgoObsariaS32K1
             result = _fpgaApi.MBReadMemory(AlgoSwdDesignS32K1.MbRegister.MB_STATUS_WORD, false);
         }
 
-        #region original class methods
-
         /// <summary>
         /// Noop.
         /// </summary>
@@ -145,8 +143,6 @@ namespace AlgoObsariaS32K1
         /// <param name="cmd"></param>
         /// <returns>Always null.</returns>
         public string Put(string cmd) => null;
-
-        #endregion
 
         #endregion
 

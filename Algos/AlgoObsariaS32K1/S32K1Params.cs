@@ -82,7 +82,6 @@ namespace AlgoObsariaS32K1
         /// Full Program IFR area data.
         /// </summary>
         public MemoryDescriptor ProgramIfr { get; set; }
-        #region Original class methods.
 
         /// <summary>
         /// Constructor
@@ -99,6 +98,5 @@ namespace AlgoObsariaS32K1
             DePartSettings = null;
             EeeSizeSettings = null;
         }
-        #endregion
     }
 }
