@@ -100,7 +100,10 @@ namespace AlgoTests
         [Fact]
         public void MissingAnswerIsRefused()
         {
-            Assert.Throws<ViperException>(() => new BaseAlgo().HsmCall.GetRandom(8));
+            AlgoHsmCall unanswered = new BaseAlgo().HsmCall;
+            Assert.Throws<ViperException>(() => unanswered.GetRandom(8));
+            Assert.Throws<ViperException>(() => unanswered.VerifyCertificate(_data, _data));
+            Assert.Throws<ViperException>(() => unanswered.GenerateKeyPair(AlgoUseCaseMechanisms.CKM_EC_KEY_PAIR_GEN, "public", "private"));
         }
     }
 }

@@ -278,6 +278,11 @@ namespace AlgoBase
                       "", m.ToArray());
             }
 
+            if (ret == null)
+            {
+                throw new ViperException(ErrorCodes.HSM_RET_OPER_ISSUE, "HSM Call: VerifyCertificate() HSM returns a null to Algo ");
+            }
+
             Console.WriteLine("Status from API - verify Certificate: 0x{0:X2}", ret[0]);
 
             return BitConverter.ToBoolean(ret, 0);
@@ -331,6 +336,10 @@ namespace AlgoBase
                       "GenerateKeyPair", m.ToArray());
             }
 
+            if (ret == null)
+            {
+                throw new ViperException(ErrorCodes.HSM_RET_OPER_ISSUE, "HSM Call: GenerateKeyPair() HSM returns a null to Algo ");
+            }
 
             string[] tmp = new string[2];
 
