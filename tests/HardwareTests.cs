@@ -221,6 +221,10 @@ namespace AlgoTests
             api.Seq_UpdateSequence(sequence, 1, Seq_FrameFields.CompData, 0x35);
             Assert.Equal(0, api.Seq_RunSequence(sequence));
             Assert.Equal(0xA5u, api.Seq_GetDataOut(sequence, 0));
+            Assert.Equal(0xA5u, api.MBReadRegister((uint)sequence));
+
+            api.Seq_ClearSequences();
+            Assert.Equal(0u, api.MBReadMemory((uint)sequence));
         }
 
         // F4

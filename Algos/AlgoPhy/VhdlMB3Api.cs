@@ -402,6 +402,7 @@ namespace AlgoPhy
 
         public uint MBReadRegister(uint address)
         {
+            _BRAMAddr1.Write(address);
             return _BRAMData2.Read();
         }
 
@@ -1287,7 +1288,7 @@ namespace AlgoPhy
             _sequenceInfos.Clear();
 
             _BRAMAddr1.Write((uint)(JT_bramEndAddress));
-            int end = (JT_bramStartAddress - JT_bramEndAddress) / 4;
+            int end = (JT_bramStartAddress - JT_bramEndAddress) / 4 + 1;
             for (int i = 0; i < end; i++)
             {
                 _BRAMData2.Write(0);
