@@ -156,6 +156,7 @@ namespace AlgoTests
             Assert.False(verified);
             Assert.Contains("Verify Code Flash Memory: FAIL - DUT 0: Verify Flash failed in address range 0x0-0x2FFF.", _output.ToString());
             Assert.Contains("err_addr: 0x00001234", log);
+            Assert.Contains("Device Data:", HardwareTests.Logged(() => S32K1Helper.WriteBufferToLogFile(" Device Data: ", new byte[0])));
         }
 
         // S2 (erase all blocks), S5, S6, S8

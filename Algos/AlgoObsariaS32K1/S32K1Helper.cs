@@ -66,7 +66,7 @@ namespace AlgoObsariaS32K1
                         break;
                 }
             }
-            if (i % 32 != 0) Logger.Info(sb.ToString());
+            if (sb.Length > 0) Logger.Info(sb.ToString());
         }
 
         /// <summary>
