@@ -272,6 +272,9 @@ namespace AlgoTests
             var host = new ProgrammerHost(output);
             Assert.Contains("SWD ID CHECK", Logged(() => Assert.True(host.Swd())));
             Assert.Contains("ID Check: PASS", output.ToString());
+            var swd = new AlgoSwd.AlgoSwd();
+            swd.Init();
+            Assert.Equal(64u, swd.Parameters.McuFlashSize);
 
             Open(host.Programmer, "EX5");
             Open(host.Programmer, "EX9");

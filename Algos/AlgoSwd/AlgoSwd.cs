@@ -84,7 +84,7 @@ namespace AlgoSwd
                 NvicBaseAddress = 0xE000E000,
                 DwtBaseAddress = 0xE0001000,
                 McuId = 0x448,
-                McuFlashSize = 128
+                McuFlashSize = 64
             };
             PreRegionOperations.Add(new AlgoSwdIdCheck(FpgaApi, Parameters));
         }
