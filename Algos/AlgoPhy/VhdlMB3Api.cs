@@ -402,8 +402,7 @@ namespace AlgoPhy
 
         public uint MBReadRegister(uint address)
         {
-            _BRAMAddr1.Write(address);
-            return _BRAMData2.Read();
+            return MBReadMemory(address);
         }
 
         public void MBWriteRegister(uint value)
